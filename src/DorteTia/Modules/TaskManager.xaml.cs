@@ -1,0 +1,544 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Documents;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using System.Windows.Threading;
+
+namespace DorteTia.Modules
+{
+    public partial class TaskManager : System.Windows.Controls.UserControl
+    {
+        private ulong previousTotalTime;
+        private ulong previousIdleTime;
+        private PerformanceCounter? cpuCounter;
+        private readonly DispatcherTimer refreshTimer;
+        private double scrollOffset;
+        private const uint ShgfiIcon = 256;
+        private const uint ShgfiSmallIcon = 1;
+        private readonly Dictionary<int, TimeSpan> previousCpuTimes = new();
+        private readonly Dictionary<int, DateTime> previousSampleTimes = new();
+        private readonly int processorCount = Environment.ProcessorCount;
+        private readonly Dictionary<string, Border> meterCells = new();
+        private int selectedProcessId = -1;
+
+        [StructLayout(LayoutKind.Sequential)]
+        public struct FileTime
+        {
+            public uint LowPart;
+            public uint HighPart;
+        }
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
+        public struct ShellFileInfo
+        {
+            public IntPtr IconHandle;
+            public IntPtr IconIndex;
+            public uint Attributes;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
+            public string DisplayName;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 80)]
+            public string TypeName;
+        }
+
+        [DllImport("kernel32.dll", EntryPoint = "GetSystemTimes", SetLastError = true)]
+        private static extern bool GetSystemTimes(out FileTime idleTime, out FileTime kernelTime, out FileTime userTime);
+
+        [DllImport("shell32.dll", EntryPoint = "SHGetFileInfo", CharSet = CharSet.Auto)]
+        private static extern IntPtr SHGetFileInfo(string path, uint fileAttributes, ref ShellFileInfo fileInfo, uint fileInfoSize, uint flags);
+
+        [DllImport("user32.dll", EntryPoint = "DestroyIcon", SetLastError = true)]
+        private static extern bool DestroyIcon(IntPtr iconHandle);
+
+        public TaskManager()
+        {
+            InitializeComponent();
+            // If the counter cannot be created, it stays null and the second meter shows 0.
+            try { cpuCounter = new PerformanceCounter(Strings.StringTable.GetString1028(), Strings.StringTable.GetString1029()); } catch { cpuCounter = null; }
+            BuildMeter(TotalCpuCells, Strings.StringTable.GetString1030());
+            BuildMeter(CounterCpuCells, Strings.StringTable.GetString1031());
+            ((Selector)ProcessList).SelectionChanged += new SelectionChangedEventHandler(OnSelectionChanged);
+            ((ButtonBase)KillButton).Click += OnKillClick;
+            ((ButtonBase)CollectButton).Click += OnCollectClick;
+            // Per-process CPU uses the measured time between samples, not this interval.
+            refreshTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(1000.0) };
+            refreshTimer.Tick += OnRefreshTick;
+        }
+
+        private void OnLoaded(object sender, RoutedEventArgs e) { try { System.Media.SystemSounds.Exclamation.Play(); } catch { } refreshTimer.Start(); }
+        private void OnUnloaded(object sender, RoutedEventArgs e) { refreshTimer.Stop(); cpuCounter?.Dispose(); }
+
+        private void BuildMeter(Panel panel, string prefix)
+        {
+            for (int index = 1; index <= 20; index++)
+            {
+                Border cell = new Border { Style = (Style)FindResource(Strings.StringTable.GetString1032()) };
+                panel.Children.Add(cell);
+                Dictionary<string, Border> dictionary = meterCells;
+                DefaultInterpolatedStringHandler key = new DefaultInterpolatedStringHandler(1, 2);
+                key.AppendFormatted(prefix);
+                key.AppendLiteral(Strings.StringTable.GetString188());
+                key.AppendFormatted(index);
+                dictionary[key.ToStringAndClear()] = cell;
+            }
+        }
+
+        private int GetTotalCpuUsage()
+        {
+            try
+            {
+                if (!GetSystemTimes(out FileTime idleTime, out FileTime kernelTime, out FileTime userTime)) return 0;
+                // Each FILETIME is split into two 32-bit halves. They are joined here into one
+                // 64-bit count.
+                ulong idle = ((ulong)idleTime.HighPart << 32) | idleTime.LowPart;
+                ulong kernel = ((ulong)kernelTime.HighPart << 32) | kernelTime.LowPart;
+                ulong user = ((ulong)userTime.HighPart << 32) | userTime.LowPart;
+                // This formula treats idle time as part of kernel time, so busy time is total
+                // minus idle. Example: total delta 1000 and idle delta 250 give 75%.
+                ulong total = kernel + user;
+                // Zero means no earlier sample. The first call only records the counters and
+                // reports 0%.
+                if (previousTotalTime == 0ul) { previousTotalTime = total; previousIdleTime = idle; return 0; }
+                ulong totalDelta = total - previousTotalTime;
+                ulong idleDelta = idle - previousIdleTime;
+                previousTotalTime = total;
+                previousIdleTime = idle;
+                // Two calls with no elapsed time would otherwise divide by zero.
+                if (totalDelta == 0ul) return 0;
+                return (int)Math.Clamp(Math.Round((1.0 - (double)idleDelta / (double)totalDelta) * 100.0), 0.0, 100.0);
+            }
+            catch { return 0; }
+        }
+
+        private ImageSource? GetProcessIcon(Process process)
+        {
+            try
+            {
+                // Reading MainModule can throw for processes this app cannot inspect. The catch
+                // turns that into no icon.
+                string? path = process.MainModule?.FileName;
+                if (string.IsNullOrEmpty(path) || !File.Exists(path)) return null;
+                ShellFileInfo info = default;
+                // 257 is ShgfiIcon | ShgfiSmallIcon (256 | 1). A zero return or a zero handle
+                // means no icon.
+                if (SHGetFileInfo(path, 0u, ref info, (uint)Marshal.SizeOf(info), 257u) == IntPtr.Zero || info.IconHandle == IntPtr.Zero) return null;
+                var image = System.Windows.Interop.Imaging.CreateBitmapSourceFromHIcon(info.IconHandle, Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+                // The icon handle from SHGetFileInfo belongs to the caller. It is released once
+                // the pixels have been copied into the bitmap.
+                DestroyIcon(info.IconHandle);
+                ((Freezable)image).Freeze();
+                return image;
+            }
+            catch { return null; }
+        }
+
+        private async void OnRefreshTick(object? sender, EventArgs e)
+        {
+            // The timer is stopped while the async refresh runs, so a slow process scan cannot
+            // overlap the next tick. It is restarted in the finally block only while the control
+            // is still loaded.
+            refreshTimer.Stop();
+            try
+            {
+                int totalCpu = GetTotalCpuUsage();
+                int counterCpu = cpuCounter != null ? (int)Math.Clamp(Math.Round(cpuCounter.NextValue()), 0.0, 100.0) : 0;
+                TotalCpuText.Text = totalCpu.ToString() + Strings.StringTable.GetString59();
+                CounterCpuText.Text = counterCpu.ToString() + Strings.StringTable.GetString59();
+                for (int index = 1; index <= 20; index++)
+                {
+                    DefaultInterpolatedStringHandler totalKey = new DefaultInterpolatedStringHandler(4, 1);
+                    totalKey.AppendLiteral(Strings.StringTable.GetString1401());
+                    totalKey.AppendFormatted(index);
+                    if (meterCells.TryGetValue(totalKey.ToStringAndClear(), out Border? border))
+                    {
+                        // Each of the 20 cells stands for 5%. Cell i is lit when usage is at least
+                        // i*5, so 37% lights cells 1 to 7.
+                        border.Opacity = totalCpu >= index * 5 ? 1.0 : 0.12;
+                    }
+
+                    Dictionary<string, Border> cells = meterCells;
+                    DefaultInterpolatedStringHandler counterKey = new DefaultInterpolatedStringHandler(4, 1);
+                    counterKey.AppendLiteral(Strings.StringTable.GetString1402());
+                    counterKey.AppendFormatted(index);
+                    if (cells.TryGetValue(counterKey.ToStringAndClear(), out Border? border2))
+                    {
+                        border2.Opacity = (counterCpu >= index * 5) ? 1.0 : 0.12;
+                    }
+                }
+
+                // The offset is saved before ItemsSource is replaced and restored afterwards,
+                // because replacing the items resets scrolling.
+                var scrollViewer = FindScrollViewer((DependencyObject)ProcessList);
+                if (scrollViewer != null)
+                {
+                    scrollOffset = scrollViewer.VerticalOffset;
+                }
+
+                List<object> result = await Task.Run(() => LoadProcesses());
+                ProcessList.ItemsSource = result;
+
+                // Every scan creates new item objects, so the selection is found again by process
+                // id.
+                if (selectedProcessId != -1)
+                {
+                    object? obj = result.Cast<object>().FirstOrDefault(IsSelectedProcess);
+                    if (obj != null)
+                    {
+                        ((Selector)ProcessList).SelectedItem = obj;
+                    }
+                }
+
+                if (scrollViewer != null)
+                {
+                    scrollViewer.ScrollToVerticalOffset(scrollOffset);
+                }
+            }
+            catch
+            {
+            }
+            finally
+            {
+                if (((FrameworkElement)this).IsLoaded)
+                {
+                    refreshTimer.Start();
+                }
+            }
+        }
+
+        private List<object> CollectProcesses()
+        {
+            List<object> result = new List<object>();
+            foreach (Process current in System.Diagnostics.Process.GetProcesses())
+            {
+                try
+                {
+                    // PID 0 is the idle pseudo-process and is not listed.
+                    if (current.Id == 0)
+                    {
+                        continue;
+                    }
+
+                    string processName = current.ProcessName;
+                    int id = current.Id;
+                    // Integer division truncates to whole MiB. Example: 73,400,320 bytes gives 70.
+                    long num = current.WorkingSet64 / 1048576L;
+
+                    System.Windows.Media.ImageSource? icon = null;
+                    // Icons are fetched only for processes above 50 MB, which limits shell calls
+                    // on every scan.
+                    if (num > 50)
+                    {
+                        try { icon = GetProcessIcon(current); } catch { }
+                    }
+
+                    double cpu = 0;
+                    System.TimeSpan currentTime = System.TimeSpan.Zero;
+                    try
+                    {
+                        currentTime = current.TotalProcessorTime;
+                        if (previousCpuTimes.TryGetValue(id, out var prev))
+                        {
+                            var prevTime = previousSampleTimes[id];
+                            double elapsed = (System.DateTime.UtcNow - prevTime).TotalMilliseconds;
+                            double delta = (currentTime - prev).TotalMilliseconds;
+                            if (elapsed > 0)
+                            {
+                                // Process time used divided by wall time, spread across all cores.
+                                // Example: 500 ms of CPU in 1000 ms on 4 cores gives 12.5%. A
+                                // process seen for the first time shows 0.
+                                cpu = (delta / elapsed) * 100.0 / processorCount;
+                                cpu = System.Math.Clamp(cpu, 0, 100);
+                            }
+                        }
+                        // The per-process baseline is stored whether or not a percentage was
+                        // produced, so the next scan can compute one.
+                        previousCpuTimes[id] = currentTime;
+                        previousSampleTimes[id] = System.DateTime.UtcNow;
+                    }
+                    catch
+                    {
+                        cpu = 0;
+                    }
+
+                    result.Add(new ProcessEntry
+                    {
+                        Icon = icon,
+                        Name = processName,
+                        Id = id,
+                        CpuPct = cpu.ToString(Strings.StringTable.GetString1033()) + Strings.StringTable.GetString59(),
+                        Mem = num
+                    });
+                }
+                catch
+                {
+                    continue;
+                }
+                finally
+                {
+                    // Each Process is disposed on every path, including the skip and the error
+                    // path.
+                    current.Dispose();
+                }
+            }
+            // Entries are ordered by a property read through reflection, which must hold a long,
+            // largest first. Only 30 are kept.
+            return result.OrderByDescending((object c) => (long)c.GetType().GetProperty(Strings.StringTable.GetString1400())!.GetValue(c)!).Take(30).Cast<object>().ToList();
+        }
+
+        private void OnCollectClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                // This collects only this application's managed heap.
+                System.GC.Collect();
+                System.GC.WaitForPendingFinalizers();
+                System.Media.SystemSounds.Beep.Play();
+            }
+            catch { }
+        }
+
+        private void OnKillClick(object sender, RoutedEventArgs e)
+        {
+            // -1 means no process is selected.
+            if (selectedProcessId == -1) return;
+            try
+            {
+                System.Diagnostics.Process process = System.Diagnostics.Process.GetProcessById(selectedProcessId);
+                process.Kill();
+                // The wait is capped at one second, so the UI is held for at most that long.
+                process.WaitForExit(1000);
+                System.Media.SystemSounds.Asterisk.Play();
+            }
+            catch (System.Exception)
+            {
+            }
+            // The selection is cleared whether or not the kill succeeded.
+            selectedProcessId = -1;
+        }
+
+        private void OnShowMainClick(object sender, System.Windows.RoutedEventArgs e)
+        {
+            try { ((MainWindow)System.Windows.Application.Current.MainWindow).ResetModules(); } catch { }
+        }
+
+        private System.Windows.Controls.ScrollViewer? FindScrollViewer(System.Windows.DependencyObject element)
+        {
+            // Depth-first search. The first ScrollViewer found in the template is returned.
+            if (element is System.Windows.Controls.ScrollViewer viewer) return viewer;
+            for (int index = 0; index < System.Windows.Media.VisualTreeHelper.GetChildrenCount(element); index++)
+            {
+                var child = System.Windows.Media.VisualTreeHelper.GetChild(element, index);
+                var found = FindScrollViewer(child);
+                if (found != null) return found;
+            }
+            return null;
+        }
+
+        private void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (((Selector)this.ProcessList).SelectedItem != null)
+            {
+                var property = ((Selector)this.ProcessList).SelectedItem.GetType().GetProperty(Strings.StringTable.GetString1035());
+                // The id is read through reflection. An item without that property leaves the
+                // previous selection unchanged.
+                if (property != null) this.selectedProcessId = (int)property.GetValue(((Selector)this.ProcessList).SelectedItem)!;
+            }
+        }
+
+        private List<object> LoadProcesses() => this.CollectProcesses();
+
+        private bool IsSelectedProcess(object item)
+        {
+            var property = item.GetType().GetProperty(Strings.StringTable.GetString1035());
+            return property != null && (int)property.GetValue(item)! == this.selectedProcessId;
+        }
+
+        public class ProcessEntry
+        {
+            public System.Windows.Media.ImageSource? Icon { get; set; }
+            public string Name { get; set; }
+            public int Id { get; set; }
+            public string CpuPct { get; set; }
+            public long Mem { get; set; }
+        }
+    }
+}
+
+namespace App
+{
+    internal struct FlagLabel : System.IEquatable<FlagLabel>
+    {
+        private bool flag;
+
+        private string label;
+        public FlagLabel(bool flag, string label)
+        {
+            this.flag = flag;
+            this.label = label;
+        }
+        public bool GetFlag() => flag;
+        public void SetFlag(bool value) => flag = value;
+        public string GetLabel() => label;
+        public void SetLabel(string value) => label = value;
+        public override string ToString()
+        {
+            System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
+            stringBuilder.Append(Strings.StringTable.GetString1036());
+            stringBuilder.Append(Strings.StringTable.GetString1037());
+            // PrintMembers always returns true, so a space always comes before the closing brace.
+            if (PrintMembers(stringBuilder))
+            {
+                stringBuilder.Append(' ');
+            }
+            stringBuilder.Append('}');
+            return stringBuilder.ToString();
+        }
+        private bool PrintMembers(System.Text.StringBuilder builder)
+        {
+            builder.Append(Strings.StringTable.GetString1038());
+            builder.Append(GetFlag().ToString());
+            builder.Append(Strings.StringTable.GetString1039());
+            builder.Append((object)GetLabel());
+            return true;
+        }
+        public static bool operator !=(FlagLabel left, FlagLabel right)
+        {
+            return !(left == right);
+        }
+        public static bool operator ==(FlagLabel left, FlagLabel right)
+        {
+            return left.Equals(right);
+        }
+        public override int GetHashCode()
+        {
+            // The flag's hash is multiplied by a constant before the label's hash is added, so
+            // equal values give equal hashes.
+            return (System.Collections.Generic.EqualityComparer<bool>.Default.GetHashCode(flag) * -1521134295) + System.Collections.Generic.EqualityComparer<string>.Default.GetHashCode(label);
+        }
+        public override bool Equals(object? obj)
+        {
+            return obj is FlagLabel && Equals((FlagLabel)obj);
+        }
+        public bool Equals(FlagLabel other)
+        {
+            // Both fields must match. A null label equals only another null label.
+            return System.Collections.Generic.EqualityComparer<bool>.Default.Equals(flag, other.flag) && System.Collections.Generic.EqualityComparer<string>.Default.Equals(label, other.label);
+        }
+        public void Deconstruct(out bool flag, out string label)
+        {
+            flag = GetFlag();
+            label = GetLabel();
+        }
+    }
+
+    internal sealed class ProcessResult
+    {
+        private int exitCode;
+        private string output = Strings.StringTable.GetString20();
+        private string error = Strings.StringTable.GetString20();
+        public int GetExitCode() => exitCode;
+        public void SetExitCode(int value) => exitCode = value;
+        public string GetOutput() => output;
+        public void SetOutput(string value) => output = value;
+        public string GetError() => error;
+        public void SetError(string value) => error = value;
+        /// <summary>
+        /// Only exit code 0 counts as success. RunAsync uses -1 and -2 for failures it creates
+        /// itself.
+        /// </summary>
+        public bool IsSuccess() => GetExitCode() == 0;
+    }
+    internal static class ProcessRunner
+    {
+        public static async System.Threading.Tasks.Task<ProcessResult> RunAsync(string fileName, string arguments, int timeoutMs, System.Threading.CancellationToken cancellationToken = default)
+        {
+            using System.Diagnostics.Process process = new System.Diagnostics.Process();
+            process.StartInfo = new System.Diagnostics.ProcessStartInfo
+            {
+                FileName = fileName,
+                Arguments = arguments,
+                UseShellExecute = false,
+                CreateNoWindow = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                StandardOutputEncoding = System.Text.Encoding.UTF8,
+                StandardErrorEncoding = System.Text.Encoding.UTF8
+            };
+            try
+            {
+                process.Start();
+            }
+            catch (System.Exception ex)
+            {
+                var res = new ProcessResult(); res.SetExitCode(-1); res.SetError(ex.Message);
+                return res;
+            }
+            // Both output streams are read before waiting for exit. If the child filled an unread
+            // pipe buffer it would block, and the wait would then run until the timeout.
+            var outputTask = process.StandardOutput.ReadToEndAsync();
+            var errorTask = process.StandardError.ReadToEndAsync();
+            using var linkedSource = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            var ct = linkedSource.Token;
+            // The wait ends at whichever comes first: the caller's token or the timeout. Both
+            // reach the OperationCanceledException handler below.
+            linkedSource.CancelAfter(timeoutMs);
+            try { await process.WaitForExitAsync(ct); }
+            catch (System.OperationCanceledException)
+            {
+                // The whole process tree is killed so that children started by the command do not
+                // outlive it. A failure to kill is ignored.
+                try { process.Kill(entireProcessTree: true); } catch { }
+                // Exit code -2 marks a cancelled run. The message depends on whether the caller
+                // cancelled or the timeout expired. Exit code -1 is used only for a failed start.
+                var res = new ProcessResult(); res.SetExitCode(-2); res.SetError(cancellationToken.IsCancellationRequested ? Strings.StringTable.GetString1174() : Strings.StringTable.GetString1403());
+                return res;
+            }
+            var output = await outputTask;
+            var error = await errorTask;
+            var res2 = new ProcessResult(); res2.SetExitCode(process.ExitCode);
+            res2.SetOutput(output.Trim());
+            res2.SetError(error.Trim());
+            return res2;
+        }
+
+        public static System.Threading.Tasks.Task<ProcessResult> RunEncodedAsync(string script, int timeoutMs, System.Threading.CancellationToken cancellationToken = default)
+        {
+            string command = Strings.StringTable.GetString1040() + script;
+            // The command text is encoded as UTF-16LE bytes and then as Base64 before it is passed
+            // as an argument.
+            string encoded = System.Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(command));
+            return RunAsync(Strings.StringTable.GetString778(), Strings.StringTable.GetString1041() + encoded, timeoutMs, cancellationToken);
+        }
+        /// <summary>
+        /// Every occurrence of the quote string inside the value is replaced before the value is
+        /// wrapped.
+        /// </summary>
+        public static string QuoteArgument(string value) => Strings.StringTable.GetString362() + value.Replace(Strings.StringTable.GetString362(), Strings.StringTable.GetString770()) + Strings.StringTable.GetString362();
+    }
+
+    /// <summary>
+    /// The JSON property names are fixed by the attributes. String properties default from the
+    /// string table when absent from the JSON.
+    /// </summary>
+    internal sealed class SettingEntry { 
+        [System.Text.Json.Serialization.JsonPropertyName("subKey")] 
+        public string SubKey { get; set; } = Strings.StringTable.GetString20(); 
+        [System.Text.Json.Serialization.JsonPropertyName("name")] 
+        public string Name { get; set; } = Strings.StringTable.GetString20(); 
+        [System.Text.Json.Serialization.JsonPropertyName("existed")] 
+        public bool Existed { get; set; } 
+        [System.Text.Json.Serialization.JsonPropertyName("kind")] 
+        public string Kind { get; set; } = Strings.StringTable.GetString20(); 
+        [System.Text.Json.Serialization.JsonPropertyName("value")] 
+        public string Value { get; set; } = Strings.StringTable.GetString20(); 
+    }
+}
