@@ -22,6 +22,8 @@ public static class SleepPrevention
 
     public static bool IsActive { get; private set; }
 
+    public static bool IsEnabled() => IsActive;
+
     public static void Enable()
     {
         IsActive = true;

@@ -266,6 +266,8 @@ namespace DorteTia
         private void MaximizeWindow_Click(object sender, RoutedEventArgs e) { this.WindowState = this.WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized; }
         private void CloseWindow_Click(object sender, RoutedEventArgs e) { this.Close(); }
 
+        public void ReturnToHome() => ShowMainMenu();
+
         private void ShowMainMenu()
         {
             _currentView = PanelState.MainPanel;

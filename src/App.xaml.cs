@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace DorteTia
+{
+    public partial class App : Application
+    {
+    }
+}
