@@ -36,7 +36,7 @@ namespace Strings
         public static string GetString154() => "Sauvegarde en cours";
         public static string GetString155() => "Attendez la fin de la sauvegarde avant de fermer DorteTia.";
         public static string GetString156() => "config.json";
-        public static string GetString157() => "pendingNotice";
+        public static string GetString157() => "savedVersion";
         public static string GetString158() => "fr";
         public static string GetString159() => "lang";
         public static string GetString160() => "savedLanguage";
@@ -72,8 +72,8 @@ namespace Strings
         public static string GetString191() => " ";
         public static string GetString192() => "cher utilisateur";
         public static string GetString193() => ", ";
-        public static string GetString194() => "Une nouvelle version de DorteTia est disponible.";
-        public static string GetString195() => "Mise à jour";
+        public static string GetString194() => "Les paramètres n'ont pas pu être ouverts ou enregistrés.";
+        public static string GetString195() => "Erreur des paramètres";
         public static string GetString196() => "http://localhost:8080/";
         public static string GetString198() => "Votre PC, propre et protégé";
         public static string GetString199() => "Sauvegarde, nettoyage, réparation et confidentialité";
@@ -236,7 +236,7 @@ namespace Strings
         public static string GetString490() => "¸";
         public static string GetString491() => "HH:mm:ss";
         public static string GetString492() => "] [";
-        public static string GetString501() => "savedVersion";
+        public static string GetString501() => "ignoredVersion";
         public static string GetString770() => "''";
         public static string GetString778() => "powershell.exe";
         public static string GetString804() => " : ";
