@@ -29,7 +29,8 @@ internal static class BackupArchive
 
     /// <summary>
     /// Every file under the sources, paired with its name in the archive (source folder name,
-    /// then the relative path). With changedSince, only files written after it are kept.
+    /// then the relative path). With changedSince, only files written after it are kept. The
+    /// program's own archives are left out.
     /// </summary>
     public static List<(FileInfo File, string EntryName)> SelectFiles(IEnumerable<string> sources, DateTime? changedSince)
     {
@@ -58,7 +59,7 @@ internal static class BackupArchive
         }
         foreach (var file in files)
         {
-            if (IsReparsePoint(file)) continue;
+            if (IsReparsePoint(file) || System.Text.RegularExpressions.Regex.IsMatch(file.Name, @"^Backup_(full|incremental)_\d{8}_\d{6}\.tar$")) continue;
             if (changedSince.HasValue && file.LastWriteTime <= changedSince.Value) continue;
             selected.Add((file, prefix + "/" + file.Name));
         }

@@ -27,8 +27,10 @@ namespace DorteTia
             popup.ShowDialog();
             if (popup.Result != StringTable.GetString145() && popup.Result != StringTable.GetString146()) return;
             bool incremental = popup.Result == StringTable.GetString146();
-            // Read before SaveBackup, which records the start of this backup.
-            DateTime? since = incremental ? SettingsStore.Load().LastBackupTime : null;
+            // Read before SaveBackup, which records the start of this backup. After a backup that
+            // did not complete, everything is backed up.
+            var last = SettingsStore.Load();
+            DateTime? since = incremental && last.IsCompleted ? last.LastBackupTime : null;
 
             await RunGuarded("Sauvegarde des fichiers en cours…", async () =>
             {

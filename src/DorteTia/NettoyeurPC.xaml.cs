@@ -21,7 +21,7 @@ namespace DorteTia
         {
             if (SleepPrevention.IsActive)
             {
-                statusText.Text = "Une sauvegarde est en cours : le nettoyage attendra sa fin.";
+                statusText.Text = "Une sauvegarde est en cours : le nettoyage est refusé jusqu'à sa fin.";
                 return;
             }
             var dialog = new MessageDialog("Nettoyer les fichiers temporaires ?",

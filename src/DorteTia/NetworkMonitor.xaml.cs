@@ -150,7 +150,7 @@ namespace DorteTia
             try
             {
                 if (action != null) await Task.Run(() => action(report));
-                var states = await Task.Run(ReadStatesAsync);
+                var states = await Task.Run(() => ReadStatesAsync(report));
                 groupList.ItemsSource = states.Select(s => NmCatalog.Title(s.Group) + " : " + Label(s.State)).ToList();
                 if (action != null && report.Count == 0) report.Add("Terminé.");
             }
@@ -185,9 +185,11 @@ namespace DorteTia
 
         private static List<NmTaskRef> AllTasks() => NmCatalog.AllGroups.SelectMany(NmCatalog.Tasks).ToList();
 
-        private static async Task<List<(NmGroup Group, NmState State)>> ReadStatesAsync()
+        private static async Task<List<(NmGroup Group, NmState State)>> ReadStatesAsync(List<string> report)
         {
             var taskStates = await NmTasks.ReadStatesAsync(AllTasks());
+            // NmTasks has already written a read error to NmLog.
+            if (NmTasks.LastReadError != null) report.Add("Tâches — Lecture impossible : " + NmTasks.LastReadError);
             var states = new List<(NmGroup, NmState)>();
             foreach (var group in NmCatalog.AllGroups)
             {
@@ -228,6 +230,7 @@ namespace DorteTia
             var groups = NmCatalog.AllGroups.Where(IsPresent).ToList();
             var tasks = groups.SelectMany(NmCatalog.Tasks).ToList();
             var taskStates = await NmTasks.ReadStatesAsync(tasks);
+            if (NmTasks.LastReadError != null) report.Add("Tâches — Lecture impossible : " + NmTasks.LastReadError);
             string? firefoxDir = groups.Contains(NmGroup.Firefox) ? FirefoxDir() : null;
 
             // The originals are kept from the first application only.

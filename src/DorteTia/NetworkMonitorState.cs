@@ -652,7 +652,7 @@ internal static class NmTasks
             var n = NmProcess.Quote(t.Name);
             // Each task has its own try/catch, so one failure does not stop the others. Lines read
             // "OK|key" or "ERR|key|message".
-            script.Append($"try{{{cmdlet} -TaskPath {p} -TaskName {n} | Out-Null; $r+=('OK|'+{p}+{n})}}");
+            script.Append($"try{{{cmdlet} -TaskPath {p} -TaskName {n} -ErrorAction Stop | Out-Null; $r+=('OK|'+{p}+{n})}}");
             script.Append($"catch{{$r+=('ERR|'+{p}+{n}+'|'+$_.Exception.Message)}}; ");
         }
         script.Append("[string]::Join([Environment]::NewLine,$r)");

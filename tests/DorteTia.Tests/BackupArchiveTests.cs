@@ -5,11 +5,12 @@ namespace DorteTia.Tests;
 public class BackupArchiveTests
 {
     [Fact]
-    public void SelectFiles_NamesEntriesBySourceAndSkipsLinks()
+    public void SelectFiles_NamesEntriesBySourceAndSkipsLinksAndOwnArchives()
     {
         using var source = new TempFolder();
         using var outside = new TempFolder();
         source.File("a.txt");
+        source.File("Backup_full_20260101_120000.tar");
         source.File(Path.Combine("sub", "b.txt"));
         var target = outside.File("secret.txt");
         Directory.CreateSymbolicLink(Path.Combine(source.Path, "linked-dir"), outside.Path);

@@ -29,7 +29,8 @@ public class WebProtectionTests
     public void HostsFile_OnlyMarkedLinesAreReplacedAndRemoved()
     {
         using var folder = new TempFolder();
-        var hosts = folder.File("hosts", "127.0.0.1 localhost\n# user comment\n");
+        var hosts = folder.File("hosts", "127.0.0.1 localhost\n# user comment\n0.0.0.0\tt.test # DorteTia\n");
+        Assert.Equal(new[] { "t.test" }, HostsFile.MarkedDomains(hosts));
 
         HostsFile.Apply(hosts, new[] { "a.test", "b.test" });
         HostsFile.Apply(hosts, new[] { "c.test" });

@@ -230,7 +230,7 @@ namespace DorteTia.Modules
             lines.Add(Line(firefox));
 
             // The backup is kept while something could not be put back.
-            if (ok) System.IO.File.Delete(WebProtectionBackup.DefaultPath);
+            if (ok && System.IO.File.Exists(WebProtectionBackup.DefaultPath)) System.IO.File.Delete(WebProtectionBackup.DefaultPath);
             return lines;
         }
 

@@ -44,7 +44,7 @@ internal static class HostsFile
     /// <summary>Domains blocked by the marked lines.</summary>
     public static List<string> MarkedDomains(string path) =>
         Read(path).Where(IsMarked)
-            .Select(l => l.Split(' ', '\t', StringSplitOptions.RemoveEmptyEntries))
+            .Select(l => l.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries))
             .Where(parts => parts.Length >= 2)
             .Select(parts => parts[1])
             .ToList();
