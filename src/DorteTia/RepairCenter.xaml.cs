@@ -131,12 +131,15 @@ namespace DorteTia
 
             // The spaced-character test only reads indexes 1 and 3, so a short line that happens
             // to match is not halved.
-            if (clean.Contains(StringTable.GetString349()) || (clean.Length > 10 && clean[1] == ' ' && clean[3] == ' '))
+            // UTF-16 output read as single bytes holds NULs between the characters: only the NULs
+            // are dropped, whatever index they stand at.
+            if (clean.Contains(StringTable.GetString349())) clean = clean.Replace(StringTable.GetString349(), StringTable.GetString20());
+            else if (clean.Length > 10 && clean[1] == ' ' && clean[3] == ' ')
             {
                 StringBuilder sb = new StringBuilder();
-                // When a separator pattern is detected, this keeps only the even indexes and drops
-                // every other character. For example, "a b c d e f" becomes "abcdef". The length >
-                // 10 guard also keeps the clean[3] index inside the string.
+                // For spaced characters, this keeps only the even indexes and drops every other
+                // character. For example, "a b c d e f" becomes "abcdef". The length > 10 guard
+                // also keeps the clean[3] index inside the string.
                 for (int i = 0; i < clean.Length; i++) if (i % 2 == 0) sb.Append(clean[i]);
                 clean = sb.ToString();
             }

@@ -253,7 +253,7 @@ namespace DorteTia.Modules
 
             foreach (var app in _allApps)
             {
-                var result = await RunWingetAsync("winget", $"install --id {app.Id} -e --silent --accept-package-agreements --accept-source-agreements");
+                var result = await RunWingetAsync("winget", $"show --id {app.Id} -e --accept-source-agreements");
                 // An empty output, a "No package found" text or the 0x8A150014 code counts as
                 // missing. Any other output, including the "Hata:" text returned on an exception,
                 // counts as found.
