@@ -110,7 +110,7 @@ namespace DorteTia
                 if (word.Contains(StringTable.GetString59()))
                 {
                     var cleanWord = word.Replace(StringTable.GetString59(), StringTable.GetString20()).Trim();
-                    if (double.TryParse(cleanWord, System.Globalization.CultureInfo.InvariantCulture, out double pv) ||
+                    if (double.TryParse(cleanWord, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double pv) ||
                         double.TryParse(cleanWord, System.Globalization.CultureInfo.CurrentCulture, out pv))
                     {
                         return (int)pv;
@@ -241,7 +241,7 @@ namespace DorteTia
 
             try
             {
-                var p = new Process();
+                using var p = new Process();
                 p.StartInfo.FileName = fileName;
                 p.StartInfo.Arguments = arguments;
 

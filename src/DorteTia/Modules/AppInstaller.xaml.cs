@@ -7,6 +7,7 @@ using System.Media;
 using System.Net;
 using System.Net.Http;
 using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
@@ -254,10 +255,9 @@ namespace DorteTia.Modules
             foreach (var app in _allApps)
             {
                 var result = await RunWingetAsync("winget", $"show --id {app.Id} -e --accept-source-agreements");
-                // An empty output, a "No package found" text or the 0x8A150014 code counts as
-                // missing. Any other output, including the "Hata:" text returned on an exception,
-                // counts as found.
-                if (string.IsNullOrEmpty(result) || result.Contains("No package found", StringComparison.OrdinalIgnoreCase) || result.Contains("0x8A150014", StringComparison.OrdinalIgnoreCase))
+                // An empty output, a "No package found" text, the 0x8A150014 code or the "Hata:"
+                // text returned on an exception counts as missing. Any other output counts as found.
+                if (string.IsNullOrEmpty(result) || result.StartsWith("Hata:") || result.Contains("No package found", StringComparison.OrdinalIgnoreCase) || result.Contains("0x8A150014", StringComparison.OrdinalIgnoreCase))
                 {
                     Log($"  {app.Name} bulunamadı veya paket ID geçersiz: {app.Id}");
                     missing++;
@@ -354,8 +354,10 @@ namespace DorteTia.Modules
         {
             try
             {
-                using var ping = new Ping();
-                return ping.Send("8.8.8.8", 2000).Status == IPStatus.Success;
+                // A TCP connection to the package source, not an ICMP ping, so networks that
+                // block ICMP but reach the source are not refused.
+                using var tcp = new TcpClient();
+                return tcp.ConnectAsync("cdn.winget.microsoft.com", 443).Wait(2000) && tcp.Connected;
             }
             catch { return false; }
         }
@@ -363,9 +365,10 @@ namespace DorteTia.Modules
         private async void SetupWingetButton_Click(object sender, RoutedEventArgs e)
         {
             Log("Winget kurulumu yapılıyor...");
-            // This path reuses the install verifier, but its three returned flags are ignored.
-            await VerifyAppInstalledAsync("winget", "source update");
-            Log("Winget kurulumu denendi. Lütfen terminali yeniden başlatıp tekrar check edin.");
+            // This path reuses the install verifier: PowerShell registers the App Installer
+            // package that provides winget, then updates its sources; only the Verified flag is read.
+            var (verified, _, _) = await VerifyAppInstalledAsync("powershell", "-NoProfile -Command \"Add-AppxPackage -RegisterByFamilyName -MainPackage Microsoft.DesktopAppInstaller_8wekyb3d8bbwe; winget source update\"");
+            Log(verified ? "Winget kurulumu denendi. Lütfen terminali yeniden başlatıp tekrar check edin." : "Winget kurulamadı.");
         }
 
         /// <summary>
@@ -398,13 +401,15 @@ namespace DorteTia.Modules
                     EnableRaisingEvents = true
                 };
 
-                process.OutputDataReceived += (_, e) => { if (e.Data != null) outputBuilder.AppendLine(e.Data); };
-                process.ErrorDataReceived += (_, e) => { if (e.Data != null) outputBuilder.AppendLine(e.Data); };
+                process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (outputBuilder) outputBuilder.AppendLine(e.Data); };
+                process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (outputBuilder) outputBuilder.AppendLine(e.Data); };
                 // The result is set from the Exited handler, so the awaiting caller resumes only
                 // after the process ends. The process is disposed here because nothing else keeps
                 // a reference to it.
                 process.Exited += (_, _) =>
                 {
+                    // Waits until the redirected output has been read to its end.
+                    process.WaitForExit();
                     // Output is stripped of combining marks and lower-cased so that localized
                     // messages match the ASCII markers below; "eklenmiş" becomes "eklenmis", for
                     // example.
@@ -458,11 +463,12 @@ namespace DorteTia.Modules
                     if (!Directory.Exists(basePath)) continue;
                     var dirs = Directory.GetDirectories(basePath).Where(d =>
                     {
-                        var dirName = d.ToLowerInvariant();
-                        // A folder matches on the keyword or on the last dot segment of the ID.
-                        // For "Mozilla.Firefox" that segment is "firefox"; for an ID with no dots,
-                        // the whole ID is used.
-                        return dirName.Contains(appKeyword.ToLowerInvariant()) || dirName.Contains(app.Id.Split('.').Last().ToLowerInvariant());
+                        var dirName = Path.GetFileName(d).ToLowerInvariant();
+                        // A folder name matches on the keyword or on the dot segment after the
+                        // publisher, not on a trailing version or edition. For "Mozilla.Firefox" and
+                        // "Python.Python.3.12" that segment is "firefox" and "python"; for an ID with
+                        // no dots, the whole ID is used.
+                        return dirName.Contains(appKeyword.ToLowerInvariant()) || dirName.Contains((app.Id.Split('.').ElementAtOrDefault(1) ?? app.Id).ToLowerInvariant());
                     });
                     foreach (var dir in dirs)
                     {
@@ -500,7 +506,7 @@ namespace DorteTia.Modules
                         // This call blocks the UI thread until PowerShell exits.
                         using var p = Process.Start(psi);
                         p?.WaitForExit();
-                        Log($"  Kısayol oluşturuldu: {appKeyword}.lnk");
+                        if (p?.ExitCode == 0) Log($"  Kısayol oluşturuldu: {appKeyword}.lnk");
                     }
                 }
             }
@@ -580,8 +586,8 @@ namespace DorteTia.Modules
                 using var process = Process.Start(psi);
                 var outputBuilder = new StringBuilder();
 
-                process!.OutputDataReceived += (_, e) => { if (e.Data != null) outputBuilder.AppendLine(e.Data); };
-                process.ErrorDataReceived += (_, e) => { if (e.Data != null) outputBuilder.AppendLine(e.Data); };
+                process!.OutputDataReceived += (_, e) => { if (e.Data != null) lock (outputBuilder) outputBuilder.AppendLine(e.Data); };
+                process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (outputBuilder) outputBuilder.AppendLine(e.Data); };
 
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();

@@ -312,7 +312,7 @@ namespace DorteTia.Modules
             if (selectedProcessId == -1) return;
             try
             {
-                System.Diagnostics.Process process = System.Diagnostics.Process.GetProcessById(selectedProcessId);
+                using System.Diagnostics.Process process = System.Diagnostics.Process.GetProcessById(selectedProcessId);
                 process.Kill();
                 // The wait is capped at one second, so the UI is held for at most that long.
                 process.WaitForExit(1000);
