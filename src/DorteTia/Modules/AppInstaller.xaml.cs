@@ -6,7 +6,6 @@ using System.Linq;
 using System.Media;
 using System.Net;
 using System.Net.Http;
-using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
