@@ -33,8 +33,8 @@ public partial class ConfirmDialog : Window
         }
         try
         {
-            FrameworkElement anchor = ((Control)this.A<UserControl>(base.Owner))?.FindName(StringTable.GetString135()) as FrameworkElement;
-            FrameworkElement target = ((anchor != null && anchor.IsLoaded) ? anchor : ((ContentControl)base.Owner).Content as FrameworkElement);
+            FrameworkElement anchor = this.FindInOwner<UserControl>(base.Owner)?.FindName(StringTable.GetString135()) as FrameworkElement;
+            FrameworkElement target = ((anchor != null && anchor.IsLoaded) ? anchor : base.Owner.Content as FrameworkElement);
             if (target != null)
             {
                 // M22 is the vertical device scale, for example 1.5 at 150 percent.

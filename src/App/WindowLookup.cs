@@ -9,7 +9,7 @@ namespace App;
 /// </summary>
 public static class WindowLookup
 {
-    public static T? A<T>(this Window window, Window owner) where T : DependencyObject
+    public static T? FindInOwner<T>(this Window window, Window owner) where T : DependencyObject
     {
         return owner == null ? null : Find<T>(owner);
     }

@@ -128,8 +128,8 @@ public partial class MessageDialog : Window
         {
             // Anchors on the user control's content itself rather than a named child, and sits 160
             // units lower than the other dialogs.
-            FrameworkElement anchor = ((ContentControl)this.A<UserControl>(base.Owner))?.Content as FrameworkElement;
-            FrameworkElement target = ((anchor != null && anchor.IsLoaded) ? anchor : ((ContentControl)base.Owner).Content as FrameworkElement);
+            FrameworkElement anchor = this.FindInOwner<UserControl>(base.Owner)?.Content as FrameworkElement;
+            FrameworkElement target = ((anchor != null && anchor.IsLoaded) ? anchor : base.Owner.Content as FrameworkElement);
             if (target != null)
             {
                 WindowCentering.CenterOnElement(this, target, 160.0);

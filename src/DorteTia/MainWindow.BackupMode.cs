@@ -28,8 +28,8 @@ public partial class BackupISO : Window
         }
         // Prefers a named element inside the owner's user control as the anchor and falls back to
         // the owner's content when it is missing or not yet loaded.
-        FrameworkElement anchor = ((Control)this.A<UserControl>(base.Owner))?.FindName(StringTable.GetString135()) as FrameworkElement;
-        FrameworkElement target = ((anchor != null && anchor.IsLoaded) ? anchor : ((ContentControl)base.Owner).Content as FrameworkElement);
+        FrameworkElement anchor = this.FindInOwner<UserControl>(base.Owner)?.FindName(StringTable.GetString135()) as FrameworkElement;
+        FrameworkElement target = ((anchor != null && anchor.IsLoaded) ? anchor : base.Owner.Content as FrameworkElement);
         if (target != null)
         {
             // The dialog sits 90 units below the anchor's centre rather than exactly on it.
@@ -119,8 +119,8 @@ public partial class BackupModePopup : Window
         // window fail to open.
         try
         {
-            FrameworkElement anchor = ((Control)this.A<UserControl>(base.Owner))?.FindName(StringTable.GetString135()) as FrameworkElement;
-            FrameworkElement target = ((anchor != null && anchor.IsLoaded) ? anchor : ((ContentControl)base.Owner).Content as FrameworkElement);
+            FrameworkElement anchor = this.FindInOwner<UserControl>(base.Owner)?.FindName(StringTable.GetString135()) as FrameworkElement;
+            FrameworkElement target = ((anchor != null && anchor.IsLoaded) ? anchor : base.Owner.Content as FrameworkElement);
             if (target != null)
             {
                 PresentationSource source = PresentationSource.FromVisual(target);
@@ -193,8 +193,8 @@ public partial class BackupRE : Window
         }
         try
         {
-            FrameworkElement anchor = ((Control)this.A<UserControl>(base.Owner))?.FindName(StringTable.GetString135()) as FrameworkElement;
-            FrameworkElement target = ((anchor != null && anchor.IsLoaded) ? anchor : ((ContentControl)base.Owner).Content as FrameworkElement);
+            FrameworkElement anchor = this.FindInOwner<UserControl>(base.Owner)?.FindName(StringTable.GetString135()) as FrameworkElement;
+            FrameworkElement target = ((anchor != null && anchor.IsLoaded) ? anchor : base.Owner.Content as FrameworkElement);
             if (target != null)
             {
                 WindowCentering.CenterOnElement(this, target, 90.0);
