@@ -66,9 +66,9 @@ namespace DorteTia.Modules
             try { cpuCounter = new PerformanceCounter(Strings.StringTable.GetString1028(), Strings.StringTable.GetString1029(), "_Total"); } catch { cpuCounter = null; }
             BuildMeter(TotalCpuCells, Strings.StringTable.GetString1030());
             BuildMeter(CounterCpuCells, Strings.StringTable.GetString1031());
-            ((Selector)ProcessList).SelectionChanged += new SelectionChangedEventHandler(OnSelectionChanged);
-            ((ButtonBase)KillButton).Click += OnKillClick;
-            ((ButtonBase)CollectButton).Click += OnCollectClick;
+            ProcessList.SelectionChanged += OnSelectionChanged;
+            KillButton.Click += OnKillClick;
+            CollectButton.Click += OnCollectClick;
             // Per-process CPU uses the measured time between samples, not this interval.
             refreshTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(1000.0) };
             refreshTimer.Tick += OnRefreshTick;
@@ -83,12 +83,7 @@ namespace DorteTia.Modules
             {
                 Border cell = new Border { Style = (Style)FindResource(Strings.StringTable.GetString1032()) };
                 panel.Children.Add(cell);
-                Dictionary<string, Border> dictionary = meterCells;
-                DefaultInterpolatedStringHandler key = new DefaultInterpolatedStringHandler(1, 2);
-                key.AppendFormatted(prefix);
-                key.AppendLiteral(Strings.StringTable.GetString188());
-                key.AppendFormatted(index);
-                dictionary[key.ToStringAndClear()] = cell;
+                meterCells[$"{prefix}{Strings.StringTable.GetString188()}{index}"] = cell;
             }
         }
 
@@ -128,14 +123,13 @@ namespace DorteTia.Modules
                 string? path = process.MainModule?.FileName;
                 if (string.IsNullOrEmpty(path) || !File.Exists(path)) return null;
                 ShellFileInfo info = default;
-                // 257 is ShgfiIcon | ShgfiSmallIcon (256 | 1). A zero return or a zero handle
-                // means no icon.
-                if (SHGetFileInfo(path, 0u, ref info, (uint)Marshal.SizeOf(info), 257u) == IntPtr.Zero || info.IconHandle == IntPtr.Zero) return null;
+                // A zero return or a zero handle means no icon.
+                if (SHGetFileInfo(path, 0u, ref info, (uint)Marshal.SizeOf(info), ShgfiIcon | ShgfiSmallIcon) == IntPtr.Zero || info.IconHandle == IntPtr.Zero) return null;
                 var image = System.Windows.Interop.Imaging.CreateBitmapSourceFromHIcon(info.IconHandle, Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
                 // The icon handle from SHGetFileInfo belongs to the caller. It is released once
                 // the pixels have been copied into the bitmap.
                 DestroyIcon(info.IconHandle);
-                ((Freezable)image).Freeze();
+                image.Freeze();
                 return image;
             }
             catch { return null; }
@@ -155,21 +149,14 @@ namespace DorteTia.Modules
                 CounterCpuText.Text = counterCpu.ToString() + Strings.StringTable.GetString59();
                 for (int index = 1; index <= 20; index++)
                 {
-                    DefaultInterpolatedStringHandler totalKey = new DefaultInterpolatedStringHandler(4, 1);
-                    totalKey.AppendLiteral(Strings.StringTable.GetString1401());
-                    totalKey.AppendFormatted(index);
-                    if (meterCells.TryGetValue(totalKey.ToStringAndClear(), out Border? border))
+                    if (meterCells.TryGetValue($"{Strings.StringTable.GetString1401()}{index}", out Border? border))
                     {
                         // Each of the 20 cells stands for 5%. Cell i is lit when usage is at least
                         // i*5, so 37% lights cells 1 to 7.
                         border.Opacity = totalCpu >= index * 5 ? 1.0 : 0.12;
                     }
 
-                    Dictionary<string, Border> cells = meterCells;
-                    DefaultInterpolatedStringHandler counterKey = new DefaultInterpolatedStringHandler(4, 1);
-                    counterKey.AppendLiteral(Strings.StringTable.GetString1402());
-                    counterKey.AppendFormatted(index);
-                    if (cells.TryGetValue(counterKey.ToStringAndClear(), out Border? border2))
+                    if (meterCells.TryGetValue($"{Strings.StringTable.GetString1402()}{index}", out Border? border2))
                     {
                         border2.Opacity = (counterCpu >= index * 5) ? 1.0 : 0.12;
                     }
@@ -177,7 +164,7 @@ namespace DorteTia.Modules
 
                 // The offset is saved before ItemsSource is replaced and restored afterwards,
                 // because replacing the items resets scrolling.
-                var scrollViewer = FindScrollViewer((DependencyObject)ProcessList);
+                var scrollViewer = FindScrollViewer(ProcessList);
                 if (scrollViewer != null)
                 {
                     scrollOffset = scrollViewer.VerticalOffset;
@@ -190,10 +177,10 @@ namespace DorteTia.Modules
                 // id.
                 if (selectedProcessId != -1)
                 {
-                    object? obj = result.Cast<object>().FirstOrDefault(IsSelectedProcess);
+                    object? obj = result.FirstOrDefault(IsSelectedProcess);
                     if (obj != null)
                     {
-                        ((Selector)ProcessList).SelectedItem = obj;
+                        ProcessList.SelectedItem = obj;
                     }
                 }
 
@@ -207,7 +194,7 @@ namespace DorteTia.Modules
             }
             finally
             {
-                if (((FrameworkElement)this).IsLoaded)
+                if (IsLoaded)
                 {
                     refreshTimer.Start();
                 }
@@ -230,12 +217,12 @@ namespace DorteTia.Modules
                     string processName = current.ProcessName;
                     int id = current.Id;
                     // Integer division truncates to whole MiB. Example: 73,400,320 bytes gives 70.
-                    long num = current.WorkingSet64 / 1048576L;
+                    long memoryMb = current.WorkingSet64 / 1048576L;
 
                     System.Windows.Media.ImageSource? icon = null;
                     // Icons are fetched only for processes above 50 MB, which limits shell calls
                     // on every scan.
-                    if (num > 50)
+                    if (memoryMb > 50)
                     {
                         try { icon = GetProcessIcon(current); } catch { }
                     }
@@ -275,7 +262,7 @@ namespace DorteTia.Modules
                         Name = processName,
                         Id = id,
                         CpuPct = cpu.ToString(Strings.StringTable.GetString1033()) + Strings.StringTable.GetString59(),
-                        Mem = num
+                        Mem = memoryMb
                     });
                 }
                 catch
@@ -291,7 +278,7 @@ namespace DorteTia.Modules
             }
             // Entries are ordered by a property read through reflection, which must hold a long,
             // largest first. Only 30 are kept.
-            return result.OrderByDescending((object c) => (long)c.GetType().GetProperty(Strings.StringTable.GetString1400())!.GetValue(c)!).Take(30).Cast<object>().ToList();
+            return result.OrderByDescending((object c) => (long)c.GetType().GetProperty(Strings.StringTable.GetString1400())!.GetValue(c)!).Take(30).ToList();
         }
 
         private void OnCollectClick(object sender, RoutedEventArgs e)
@@ -345,12 +332,12 @@ namespace DorteTia.Modules
 
         private void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (((Selector)this.ProcessList).SelectedItem != null)
+            if (this.ProcessList.SelectedItem != null)
             {
-                var property = ((Selector)this.ProcessList).SelectedItem.GetType().GetProperty(Strings.StringTable.GetString1035());
+                var property = this.ProcessList.SelectedItem.GetType().GetProperty(Strings.StringTable.GetString1035());
                 // The id is read through reflection. An item without that property leaves the
                 // previous selection unchanged.
-                if (property != null) this.selectedProcessId = (int)property.GetValue(((Selector)this.ProcessList).SelectedItem)!;
+                if (property != null) this.selectedProcessId = (int)property.GetValue(this.ProcessList.SelectedItem)!;
             }
         }
 
