@@ -236,7 +236,7 @@ namespace DorteTia
                 homePanel.Visibility = Visibility.Collapsed;
                 secondaryPanel.Visibility = Visibility.Collapsed;
                 contentHost.Visibility = Visibility.Collapsed;
-                new MainWindow2 { Owner = this }.ShowDialog();
+                new SettingsWindow { Owner = this }.ShowDialog();
                 switch (_currentView)
                 {
                     case PanelState.MainPanel:

@@ -11,11 +11,11 @@ namespace DorteTia
     /// Language setting. Save writes savedLanguage into config.json and keeps every other key;
     /// MainWindow.LoadLanguage reads it at the next start. Cancel writes nothing.
     /// </summary>
-    public partial class MainWindow2 : Window
+    public partial class SettingsWindow : Window
     {
         private readonly string _configPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, StringTable.GetString156());
 
-        public MainWindow2()
+        public SettingsWindow()
         {
             InitializeComponent();
             string langDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, StringTable.GetString159());
