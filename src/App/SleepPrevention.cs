@@ -22,8 +22,6 @@ public static class SleepPrevention
 
     public static bool IsActive { get; private set; }
 
-    public static bool IsEnabled() => IsActive;
-
     public static void Enable()
     {
         IsActive = true;

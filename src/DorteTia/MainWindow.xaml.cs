@@ -54,7 +54,7 @@ namespace DorteTia
         /// </summary>
         protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
         {
-            if (SleepPrevention.IsEnabled())
+            if (SleepPrevention.IsActive)
             {
                 e.Cancel = true;
                 var dialog = new ConfirmDialog(StringTable.GetString154(), StringTable.GetString155()) { Owner = this };
@@ -72,7 +72,7 @@ namespace DorteTia
         /// </summary>
         private void MainWindow_SessionEnding(object? sender, SessionEndingCancelEventArgs e)
         {
-            if (SleepPrevention.IsEnabled())
+            if (SleepPrevention.IsActive)
             {
                 e.Cancel = true;
             }
@@ -322,6 +322,6 @@ namespace DorteTia
         /// The backup tool is kept while SleepPrevention is enabled so a running backup is not
         /// dropped; all other tools are recreated on next open.
         /// </summary>
-        public void ResetModules() { if (!SleepPrevention.IsEnabled()) { _backupCenter = null; } _nettoyeurPC = null; _appInstaller = null; _taskManager = null; _repairCenter = null; _networkMonitor = null; _webProtection = null; ShowDashboard(); }
+        public void ResetModules() { if (!SleepPrevention.IsActive) { _backupCenter = null; } _nettoyeurPC = null; _appInstaller = null; _taskManager = null; _repairCenter = null; _networkMonitor = null; _webProtection = null; ShowDashboard(); }
     }
 }
