@@ -13,7 +13,7 @@ namespace DorteTia
 {
     public partial class RepairCenter : UserControl
     {
-        private bool _is_busy = false;
+        private bool _isBusy = false;
 
         public RepairCenter()
         {
@@ -204,12 +204,12 @@ namespace DorteTia
         }
 
         /// <summary>
-        /// _is_busy guards re-entry in every click handler. The disabled buttons only give visual
+        /// _isBusy guards re-entry in every click handler. The disabled buttons only give visual
         /// feedback.
         /// </summary>
         private void SetBusy(bool busy)
         {
-            _is_busy = busy;
+            _isBusy = busy;
             repairButton.IsEnabled = !busy;
             scanButton.IsEnabled = !busy;
             updateButton.IsEnabled = !busy;
@@ -322,7 +322,7 @@ namespace DorteTia
         {
             // This check runs before the try, so a rejected click never reaches the finally block
             // and cannot clear a running operation's busy state.
-            if (_is_busy) return;
+            if (_isBusy) return;
             try
             {
                 logTextBox.Clear();
@@ -338,7 +338,7 @@ namespace DorteTia
 
         private async void ScanButton_Click(object sender, RoutedEventArgs e)
         {
-            if (_is_busy) return;
+            if (_isBusy) return;
             try
             {
                 logTextBox.Clear();
@@ -354,7 +354,7 @@ namespace DorteTia
 
         private async void UpdateButton_Click(object sender, RoutedEventArgs e)
         {
-            if (_is_busy) return;
+            if (_isBusy) return;
             try
             {
                 logTextBox.Clear();
@@ -370,7 +370,7 @@ namespace DorteTia
 
         private async void ResetButton_Click(object sender, RoutedEventArgs e)
         {
-            if (_is_busy) return;
+            if (_isBusy) return;
             try
             {
                 logTextBox.Clear();
@@ -386,7 +386,7 @@ namespace DorteTia
 
         private async void FullRepairButton_Click(object sender, RoutedEventArgs e)
         {
-            if (_is_busy) return;
+            if (_isBusy) return;
             try
             {
                 logTextBox.Clear();
@@ -454,7 +454,7 @@ namespace DorteTia
             }
 
             string winPath = StringTable.GetString1308();
-            var result = await RunProcessAsync(StringTable.GetString90(), $"{StringTable.GetString1309()}{winPath}{StringTable.GetString107()}", StringTable.GetString1310());
+            await RunProcessAsync(StringTable.GetString90(), $"{StringTable.GetString1309()}{winPath}{StringTable.GetString107()}", StringTable.GetString1310());
 
             UpdateForm(StringTable.GetString1311());
         }
@@ -469,7 +469,7 @@ namespace DorteTia
             }
 
             string winPath = StringTable.GetString1326();
-            var result = await RunProcessAsync(StringTable.GetString778(), $"{StringTable.GetString1327()}{winPath}{StringTable.GetString107()}", StringTable.GetString1328());
+            await RunProcessAsync(StringTable.GetString778(), $"{StringTable.GetString1327()}{winPath}{StringTable.GetString107()}", StringTable.GetString1328());
 
             UpdateForm(StringTable.GetString1329());
         }
