@@ -83,29 +83,17 @@ public partial class BackupISO : Window
 
 public partial class BackupModePopup : Window
 {
-    private string result;
-
-    public string Result
-    {
-        get
-        {
-            return result;
-        }
-        private set
-        {
-            result = value;
-        }
-    }
+    public string Result { get; private set; }
 
     public BackupModePopup()
     {
         // Result starts as the same value the third button sets, so closing the window any other
         // way counts as that choice.
-        result = StringTable.GetString143();
+        Result = StringTable.GetString143();
         InitializeComponent();
-        firstButton.Click += new RoutedEventHandler(FirstButton_Click);
-        secondButton.Click += new RoutedEventHandler(SecondButton_Click);
-        thirdButton.Click += new RoutedEventHandler(ThirdButton_Click);
+        firstButton.Click += FirstButton_Click;
+        secondButton.Click += SecondButton_Click;
+        thirdButton.Click += ThirdButton_Click;
     }
 
     protected override void OnSourceInitialized(EventArgs e)
