@@ -28,9 +28,9 @@ namespace DorteTia.Modules
         {
             InitializeComponent();
             LoadAnimation();
-            // The catalog must be filled before AppListHelper copies it into the visible list.
-            CatalogHelper();
-            AppListHelper();
+            // The catalog must be filled before ShowAllApps copies it into the visible list.
+            FillCatalog();
+            ShowAllApps();
             // The ItemsSource is set to the same collection instance that the search handler later
             // clears and refills, so the list updates in place.
             AppListControl.ItemsSource = VisibleEntries;
@@ -87,7 +87,7 @@ namespace DorteTia.Modules
             _allApps.Add(entry);
         }
 
-        private void AppListHelper()
+        private void ShowAllApps()
         {
             var sorted = _allApps.OrderBy(a => a.Name).ToList();
             VisibleEntries.Clear();
@@ -104,7 +104,7 @@ namespace DorteTia.Modules
             StatusText.Text = $"Seçili: {selected} / {total} paket";
         }
 
-        private void CatalogHelper()
+        private void FillCatalog()
         {
             AddApp("Google Chrome", "Google.Chrome");
             AddApp("Firefox", "Mozilla.Firefox");
@@ -238,7 +238,7 @@ namespace DorteTia.Modules
         {
             var query = SearchBox.Text.Trim().ToLowerInvariant();
             // An empty or whitespace query matches every entry, because Contains("") is always
-            // true. The results are kept sorted by name, as in AppListHelper.
+            // true. The results are kept sorted by name, as in ShowAllApps.
             var filtered = _allApps.Where(a => a.Name.ToLowerInvariant().Contains(query)).OrderBy(a => a.Name);
             VisibleEntries.Clear();
             foreach (var app in filtered)
