@@ -8,7 +8,6 @@
  */
 using System.IO;
 using System.Text;
-using DorteTia.Modules;
 
 namespace DorteTia.Modules;
 

@@ -180,13 +180,13 @@ internal static class ModeCatalog
     {
         // Built lazily on the first call and reused afterwards.
         _allowed ??= BuildAllowed();
-        return _allowed.Contains(key(subKey, name));
+        return _allowed.Contains(Key(subKey, name));
     }
 
     /// <summary>
     /// Lowercased subKey|name, e.g. software\policies\microsoft\edge|trackingprevention.
     /// </summary>
-    private static string key(string subKey, string name) => (subKey + "|" + name).ToLowerInvariant();
+    private static string Key(string subKey, string name) => (subKey + "|" + name).ToLowerInvariant();
 
     private static HashSet<string> BuildAllowed()
     {
@@ -194,7 +194,7 @@ internal static class ModeCatalog
         // Union of all three modes, so a target written by any mode is allowed; duplicates such as
         // Chrome SafeBrowsingProtectionLevel collapse into one entry.
         foreach (var m in new[] { ProtectionMode.Safe, ProtectionMode.Hard, ProtectionMode.Ultra })
-            foreach (var r in Get(m).Registry) set.Add(key(r.SubKey, r.Name));
+            foreach (var r in Get(m).Registry) set.Add(Key(r.SubKey, r.Name));
         return set;
     }
 }
