@@ -51,7 +51,7 @@ public partial class NoticeWindow : System.Windows.Window
         // Runs on every construction, so the pending entry is cleared as soon as the notice is
         // built, whatever the user then picks.
         this.ClearPendingNotice();
-        base.Loaded += new System.Windows.RoutedEventHandler(this.OnLoaded);
+        base.Loaded += this.OnLoaded;
     }
 
     /// <summary>

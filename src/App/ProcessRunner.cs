@@ -32,7 +32,7 @@ namespace App
             builder.Append(Strings.StringTable.GetString1038());
             builder.Append(GetFlag().ToString());
             builder.Append(Strings.StringTable.GetString1039());
-            builder.Append((object)GetLabel());
+            builder.Append(GetLabel());
             return true;
         }
         public static bool operator !=(FlagLabel left, FlagLabel right)
