@@ -16,10 +16,10 @@ namespace App
         public static readonly string NetworkLabel = Strings.StringTable.GetString204();
         public static readonly string WebLabel = Strings.StringTable.GetString205();
         /// <summary>
-        /// SpareLabel and SpareText are not read by MainWindow.
+        /// RepairTitle and RepairSummary are not read by MainWindow.
         /// </summary>
-        public static readonly string SpareLabel = Strings.StringTable.GetString206();
-        public static readonly string SpareText = Strings.StringTable.GetString207();
+        public static readonly string RepairTitle = Strings.StringTable.GetString206();
+        public static readonly string RepairSummary = Strings.StringTable.GetString207();
         public static readonly string Placeholder = Strings.StringTable.GetString208();
         public static readonly string DefaultDetail = Strings.StringTable.GetString209();
         public static readonly string DefaultNote = Strings.StringTable.GetString210();

@@ -24,7 +24,7 @@ namespace DorteTia
             InitializeComponent();
             InitializeSkillBar();
             UpdateSkillBar(0);
-            titleText.Text = global::App.UiText.SpareLabel;
+            titleText.Text = global::App.UiText.RepairTitle;
             statusText.Text = StringTable.GetString345();
 
             Log(StringTable.GetString346(), StringTable.GetString49());
@@ -40,7 +40,7 @@ namespace DorteTia
             // The control fades in from fully transparent over 0.8 seconds each time it loads.
             DoubleAnimation anim = new DoubleAnimation { From = 0, To = 1, Duration = TimeSpan.FromSeconds(0.8) };
             this.BeginAnimation(OpacityProperty, anim);
-            Log(global::App.UiText.SpareLabel + StringTable.GetString347(), StringTable.GetString102());
+            Log(global::App.UiText.RepairTitle + StringTable.GetString347(), StringTable.GetString102());
         }
 
         private void InitializeSkillBar()
