@@ -22,21 +22,21 @@ namespace DorteTia.Modules
         /// values match the colours set directly in the markup, which keeps the generated cards in
         /// the same palette as the fixed parts of the page.
         /// </summary>
-        private static readonly SolidColorBrush BrushCyan = B("#00E5FF");
-        private static readonly SolidColorBrush BrushGreen = B("#3DDC97");
+        private static readonly SolidColorBrush BrushCyan = FrozenBrush("#00E5FF");
+        private static readonly SolidColorBrush BrushGreen = FrozenBrush("#3DDC97");
         /// <summary>
         /// Used only as the text colour of the badge, so the number or check mark shows dark on the
         /// cyan or green badge.
         /// </summary>
-        private static readonly SolidColorBrush BrushDark = B("#04141C");
-        private static readonly SolidColorBrush BrushText = B("#E6FAFF");
-        private static readonly SolidColorBrush BrushCard = B("#101A2B");
-        private static readonly SolidColorBrush BrushCardBorder = B("#1B4B5C");
+        private static readonly SolidColorBrush BrushDark = FrozenBrush("#04141C");
+        private static readonly SolidColorBrush BrushText = FrozenBrush("#E6FAFF");
+        private static readonly SolidColorBrush BrushCard = FrozenBrush("#101A2B");
+        private static readonly SolidColorBrush BrushCardBorder = FrozenBrush("#1B4B5C");
         /// <summary>
         /// Border colour used in place of BrushCardBorder when a section is a safety section,
         /// giving those cards a green frame.
         /// </summary>
-        private static readonly SolidColorBrush BrushSafeBorder = B("#1F6B50");
+        private static readonly SolidColorBrush BrushSafeBorder = FrozenBrush("#1F6B50");
 
         /// <summary>
         /// One card's content: a heading and its bullet lines in display order. Safety defaults to
@@ -67,7 +67,7 @@ namespace DorteTia.Modules
         /// Freezable to be shared across threads, and here it lets one brush serve every card in
         /// every instance.
         /// </summary>
-        private static SolidColorBrush B(string hex)
+        private static SolidColorBrush FrozenBrush(string hex)
         {
             var brush = (SolidColorBrush)new BrushConverter().ConvertFromString(hex)!;
             brush.Freeze();
