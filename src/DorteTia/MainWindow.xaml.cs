@@ -97,7 +97,7 @@ namespace DorteTia
                     {
                         // Deferred to Loaded because the constructor runs before the window is
                         // shown and the notice needs this window as its owner.
-                        this.Loaded += async (s, e) =>
+                        this.Loaded += (s, e) =>
                         {
                             var changelogModal = new NoticeWindow(AppVersion, savedVersion);
                             changelogModal.Owner = this;
