@@ -190,11 +190,11 @@ namespace DorteTia
             logTextBox.ScrollToEnd();
         }
 
-        private void UpdateForm(string text)
+        private void UpdateStatus(string text)
         {
             if (!Dispatcher.CheckAccess())
             {
-                Dispatcher.Invoke(() => UpdateForm(text));
+                Dispatcher.Invoke(() => UpdateStatus(text));
                 return;
             }
 
@@ -237,7 +237,7 @@ namespace DorteTia
             string lastLine = string.Empty;
 
             Log(processName + StringTable.GetString1312(), StringTable.GetString49());
-            UpdateForm(processName + StringTable.GetString1313());
+            UpdateStatus(processName + StringTable.GetString1313());
 
             try
             {
@@ -405,7 +405,7 @@ namespace DorteTia
             if (!IsAdmin())
             {
                 Log(StringTable.GetString1296(), StringTable.GetString104());
-                UpdateForm(StringTable.GetString1223());
+                UpdateStatus(StringTable.GetString1223());
                 return;
             }
 
@@ -414,7 +414,7 @@ namespace DorteTia
 
             await RunProcessAsync(StringTable.GetString1299(), StringTable.GetString1300(), StringTable.GetString1301());
 
-            UpdateForm(StringTable.GetString1302());
+            UpdateStatus(StringTable.GetString1302());
         }
 
         private async Task FullRepairAsync()
@@ -422,12 +422,12 @@ namespace DorteTia
             if (!IsAdmin())
             {
                 Log(StringTable.GetString1303(), StringTable.GetString104());
-                UpdateForm(StringTable.GetString1223());
+                UpdateStatus(StringTable.GetString1223());
                 return;
             }
 
             Log(StringTable.GetString1304(), StringTable.GetString49());
-            UpdateForm(StringTable.GetString1305());
+            UpdateStatus(StringTable.GetString1305());
             // The log is cleared after the start message, so that message is lost from the log but
             // stays in the status line. The click handler has already cleared it once.
             logTextBox.Clear();
@@ -441,7 +441,7 @@ namespace DorteTia
             await UpdateAsync();
 
             Log(StringTable.GetString1306(), StringTable.GetString102());
-            UpdateForm(StringTable.GetString1306());
+            UpdateStatus(StringTable.GetString1306());
         }
 
         private async Task UpdateAsync()
@@ -449,14 +449,14 @@ namespace DorteTia
             if (!IsAdmin())
             {
                 Log(StringTable.GetString1307(), StringTable.GetString104());
-                UpdateForm(StringTable.GetString1223());
+                UpdateStatus(StringTable.GetString1223());
                 return;
             }
 
             string winPath = StringTable.GetString1308();
             await RunProcessAsync(StringTable.GetString90(), $"{StringTable.GetString1309()}{winPath}{StringTable.GetString107()}", StringTable.GetString1310());
 
-            UpdateForm(StringTable.GetString1311());
+            UpdateStatus(StringTable.GetString1311());
         }
 
         private async Task ResetAsync()
@@ -464,14 +464,14 @@ namespace DorteTia
             if (!IsAdmin())
             {
                 Log(StringTable.GetString1325(), StringTable.GetString104());
-                UpdateForm(StringTable.GetString1223());
+                UpdateStatus(StringTable.GetString1223());
                 return;
             }
 
             string winPath = StringTable.GetString1326();
             await RunProcessAsync(StringTable.GetString778(), $"{StringTable.GetString1327()}{winPath}{StringTable.GetString107()}", StringTable.GetString1328());
 
-            UpdateForm(StringTable.GetString1329());
+            UpdateStatus(StringTable.GetString1329());
         }
 
         private async Task RepairAsync()
@@ -479,7 +479,7 @@ namespace DorteTia
             if (!IsAdmin())
             {
                 Log(StringTable.GetString1316(), StringTable.GetString104());
-                UpdateForm(StringTable.GetString1223());
+                UpdateStatus(StringTable.GetString1223());
                 return;
             }
 
@@ -501,7 +501,7 @@ namespace DorteTia
             string color = (result.exitCode == 0 || result.exitCode == 2) ? StringTable.GetString102() :
                            (result.exitCode == 3) ? StringTable.GetString103() : StringTable.GetString104();
             Log(StringTable.GetString1324() + state, color);
-            UpdateForm(state);
+            UpdateStatus(state);
         }
 
         private void BackToMain_Click(object sender, RoutedEventArgs e)
